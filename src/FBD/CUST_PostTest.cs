@@ -1,0 +1,16 @@
+using AgilentATE.Framework.FW;
+using AgilentATE.Framework.FW.IO;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CUST_PostTest : TestStep
+	{
+		public override bool ImplementPerformStep()
+		{
+			bool bRet = AppModel.I().PostTest();
+			Scope.Query("*OPC?");
+			return bRet;
+		}
+	}
+}

@@ -1,0 +1,13 @@
+using TestStepLib.Steps;
+using TestStepLib.Settings;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CUST_PreTrial : TestStep
+	{
+		public override bool ImplementPerformStep()
+		{
+			return AppModel.I().PreTrial();
+		}
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using AgilentATE.Framework.FW;
+using AgilentATE.Framework.FW.IO;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CustClkSeVMinMaxTest : TestStep
+	{
+		public string iSignalHalf;
+		public string iMinMax;
+		public override bool ImplementPerformStep()
+		{
+			bool bRet = false;
+			try 
+			{
+				FBDType.ESignalHalf eSignalHalf = FBDType.ToESignalHalf(iSignalHalf);
+				
+				if (eSignalHalf != FBDType.ESignalHalf.UNKNOWN)
+				{
+					bRet = AppModel.I().ClkSeVMinMaxTest(eSignalHalf, iMinMax);
+					Scope.Query("*OPC?");
+				}
+			}
+			catch (Exception)
+			{
+				AppModel.I().LogRunSettings("EX");
+				throw;
+			}
+
+			return bRet;		
+		}
+	}
+}

@@ -1,0 +1,27 @@
+using System;
+using AgilentATE.Framework.FW;
+using AgilentATE.Framework.FW.IO;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CustSscOnTest : TestStep
+	{
+		public override bool ImplementPerformStep()
+		{
+			bool bRet = false;
+			try 
+			{
+				bRet = AppModel.I().SscOnTest();
+				Scope.Query("*OPC?");
+			}
+			catch (Exception)
+			{
+				AppModel.I().LogRunSettings("EX");
+				throw;
+			}
+
+			return bRet;
+		}
+	}
+}

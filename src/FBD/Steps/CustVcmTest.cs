@@ -1,0 +1,36 @@
+using System;
+using AgilentATE.Framework.FW;
+using AgilentATE.Framework.FW.IO;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CustVcmTest : TestStep
+	{
+		public string iSwing;		
+		public string iDeemphasisLevel;
+		
+		public override bool ImplementPerformStep()
+		{
+			bool bRet = false;
+			try 
+			{
+				FBDType.ESwing eSwing = FBDType.ToESwing(iSwing);
+				FBDType.EDeemphasis eDeemphasis = FBDType.ToEDeemphasis(iDeemphasisLevel);
+				if (eSwing != FBDType.ESwing.UNKNOWN 
+					&& eDeemphasis != FBDType.EDeemphasis.UNKNOWN)
+				{
+					bRet = AppModel.I().VcmTest(eSwing, eDeemphasis);
+					Scope.Query("*OPC?");
+				}
+			}
+			catch (Exception)
+			{
+				AppModel.I().LogRunSettings("EX");
+				throw;
+			}
+
+			return bRet;
+		}
+	}
+}

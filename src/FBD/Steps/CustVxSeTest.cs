@@ -1,0 +1,39 @@
+using System;
+using AgilentATE.Framework.FW;
+using AgilentATE.Framework.FW.IO;
+using TestStepLib.Steps;
+
+namespace Agilent.Velmevio.Apps.FBDIMM
+{
+	public class CustVxSeTest : TestStep
+	{
+		public string iSignalHalf;		
+		public string iSwing;		
+		public string iDeemphasisLevel;
+		
+		public override bool ImplementPerformStep()
+		{
+			bool bRet = false;
+			try 
+			{
+				FBDType.ESignalHalf eSignalHalf = FBDType.ToESignalHalf(iSignalHalf);
+				FBDType.ESwing eSwing = FBDType.ToESwing(iSwing);
+				FBDType.EDeemphasis eDeemphasis = FBDType.ToEDeemphasis(iDeemphasisLevel);
+				if (eSignalHalf != FBDType.ESignalHalf.UNKNOWN 
+				    && eSwing != FBDType.ESwing.UNKNOWN 
+					&& eDeemphasis != FBDType.EDeemphasis.UNKNOWN)
+				{
+					bRet = AppModel.I().VxSeTest(eSignalHalf, eSwing, eDeemphasis);
+					Scope.Query("*OPC?");
+				}
+			}
+			catch (Exception)
+			{
+				AppModel.I().LogRunSettings("EX");
+				throw;
+			}
+
+			return bRet;
+		}
+	}
+}
