@@ -1,5 +1,5 @@
 using AgilentATE.Framework.FW;
-using AgilentATE.Framework.FW.IO;
+using static AgilentATE.Framework.FW.IO;
 using TestStepLib.Steps;
 
 namespace Agilent.Velmevio.Apps.FBDIMM

@@ -1,5 +1,5 @@
 using TestStepLib.Steps;
-using TestStepLib.Settings;
+using static TestStepLib.Settings;
 
 namespace Agilent.Velmevio.Apps.FBDIMM
 {

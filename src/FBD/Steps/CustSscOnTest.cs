@@ -1,6 +1,6 @@
 using System;
 using AgilentATE.Framework.FW;
-using AgilentATE.Framework.FW.IO;
+using static AgilentATE.Framework.FW.IO;
 using TestStepLib.Steps;
 
 namespace Agilent.Velmevio.Apps.FBDIMM

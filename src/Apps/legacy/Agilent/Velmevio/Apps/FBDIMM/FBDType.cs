@@ -174,7 +174,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 	public		const	string	STR_XMLVAR_CONFIG_USE_CYCLE_WINDOWER			= "UseCycleWindower";
 	public		const	string	STR_XMLVAR_CONFIG_PROMPT_PATTERN_CHANGE			= "PromptPatternChange";
 
-	private		static	string	STR_REPORT_FILES_DIR	= TestStepLib.Settings.GetInstance().ReportFilesDir + "\\";
+	private		static	string	STR_REPORT_FILES_DIR	= TestStepLib.Settings.GetInstance().ReportFilesDir + System.IO.Path.DirectorySeparatorChar;
 	private		static	string	STR_CTC_ROOT			= FBDUtils.MakeDir ("ctc");
 	private		static	string	STR_MASK_ROOT			= FBDUtils.MakeDir ("masks");
 
@@ -183,6 +183,12 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 	public static	string	AppMaskRoot							{ get { return STR_MASK_ROOT;			} }
 
 	public		const	string	STR_XMLVAR_CONFIG_SAMPLE_RATE	= "SampleRate";
+
+	// Results below the warning level are errors
+	public static bool ResultIsError (EResult eResult)
+		{
+		return eResult < EResult.WARNING_LEVEL;
+		}
 
 	// Conversions between enum values and their text
 

@@ -108,7 +108,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		/// <returns></returns>
 		public static string MakeDir(string strSubDirectory)
 		{
-			return Path.Combine(Settings.GetInstance().AppDir, strSubDirectory) + @"\"; 
+			return Path.Combine(Settings.GetInstance().AppDir, strSubDirectory) + Path.DirectorySeparatorChar;
 		}
 
 		/// <summary>
