@@ -145,8 +145,7 @@ namespace AutomatedTestEngine
 			}
 
 			bool bAllPassed = true;
-			m_Eval.SetVar("FirstTestRun", 1);
-			m_Eval.SetVar("LastTestRun", 0);
+			SetRunFlags(true, false);
 			string strFailure = Perform(NewStep("CUST_PreRun"), first);
 			if (strFailure != null)
 			{
@@ -165,9 +164,7 @@ namespace AutomatedTestEngine
 					test.Report.Clear();
 					test.Images.Clear();
 					foreach (TestStep registered in aRegistered) registered.Test = test;
-					m_Eval.SetVar("FirstTestRun", nTrial == 1 && i == 0 ? 1 : 0);
-					m_Eval.SetVar("LastTestRun", nTrial == nTrials && i == tests.Count - 1 ? 1 : 0);
-					m_Eval.Changed.Clear();
+					SetRunFlags(nTrial == 1 && i == 0, nTrial == nTrials && i == tests.Count - 1);
 
 					TestStep step = NewStep((string) aTest[1]);
 					foreach (DictionaryEntry field in (Hashtable) aTest[2])
@@ -177,9 +174,19 @@ namespace AutomatedTestEngine
 					string strPostTest = Perform(NewStep("CUST_PostTest"), test);
 					if (strResult == null) strResult = strPostTest;
 					bAllPassed &= Report(test, strResult);
+					m_Eval.Changed.Clear();
 				}
 			}
 			return bAllPassed;
+		}
+
+		// FirstTestRun and LastTestRun, which the host sets, are not listed with a test's variables.
+		private void SetRunFlags(bool bFirst, bool bLast)
+		{
+			m_Eval.SetVar("FirstTestRun", bFirst ? 1 : 0);
+			m_Eval.SetVar("LastTestRun", bLast ? 1 : 0);
+			m_Eval.Changed.Remove("FirstTestRun");
+			m_Eval.Changed.Remove("LastTestRun");
 		}
 
 		private object[] ParseTest(string[] astrWords)
