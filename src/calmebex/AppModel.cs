@@ -3052,6 +3052,11 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			// Measurement values in MHz
 			m_nMeasuredSpeed = m_Eval.GetVar("MeasClkFreq_max") / 1e6;
 
+			if (DutModel.I().Signal == FBDType.ESignal.DATA)
+			{
+				m_nMeasuredSpeed = m_nMeasuredSpeed / 500;
+			}
+
 			if (!m_bVerifySpeed)
 			{
 				return FBDType.EResult.SUCCESS;
@@ -3060,11 +3065,6 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			if (!bOk)
 			{
 				return FBDType.EResult.ERROR_UNABLE_TO_MAKE_MEASUREMENT;
-			}
-
-			if (DutModel.I().Signal == FBDType.ESignal.DATA)
-			{
-				m_nMeasuredSpeed = m_nMeasuredSpeed / 500;
 			}
 
 			if (m_bVerifySpeed)
