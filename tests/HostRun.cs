@@ -32,14 +32,18 @@ namespace FBDIMM.Tests
 			info.RedirectStandardError = true;
 			using (Process process = Process.Start(info))
 			{
+				System.Text.StringBuilder output = new System.Text.StringBuilder();
+				DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (output) output.Append(e.Data + "\n"); };
+				process.OutputDataReceived += collect;
+				process.ErrorDataReceived += collect;
+				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
 				process.StandardInput.Write(strAnswers);
 				process.StandardInput.Close();
-				string strError = null;
-				process.ErrorDataReceived += (s, e) => { if (e.Data != null) strError += e.Data + "\n"; };
-				process.BeginErrorReadLine();
-				run.Output = process.StandardOutput.ReadToEnd();
+				if (!process.WaitForExit(120000))
+					process.Kill();	// a run waiting on a question it has no answer for
 				process.WaitForExit();
-				run.Output += strError;
+				run.Output = output.ToString();
 				run.ExitCode = process.ExitCode;
 			}
 			run.Transcript = Read(Path.Combine(run.ReportDir, "ScopeTranscript.txt"));
