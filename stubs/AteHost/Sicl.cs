@@ -57,7 +57,7 @@ namespace AgtAppUtilClass
 				Split(strCommand, out strHeader, out strArguments);
 				m_SetValues[strHeader] = strArguments;
 				if (strHeader == "DISK:STOR")
-					StoreWaveform(strArguments);
+					StoreWaveform(strCommand);
 			}
 		}
 
@@ -129,9 +129,9 @@ namespace AgtAppUtilClass
 
 		// The background save of ":DISK:STORe SRC,'FILE',TEXT,CSV": time,value lines of the samples
 		// of the ":WAVeform:DATA?" entry, timed by the sample rate set with ":ACQuire:SRATe".
-		private void StoreWaveform(string strArguments)
+		private void StoreWaveform(string strCommand)
 		{
-			string[] astrParts = strArguments.Split('\'');
+			string[] astrParts = strCommand.Split('\'');
 			if (astrParts.Length < 3) return;
 			string strFile = astrParts[1];
 			double nSampleRate = double.Parse((string) m_SetValues["ACQ:SRAT"], NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -140,13 +140,20 @@ namespace AgtAppUtilClass
 			Thread saver = new Thread(delegate ()
 			{
 				Thread.Sleep(1500);
-				StringBuilder text = new StringBuilder();
-				for (int i = 0; i < astrSamples.Length; i++)
-					text.Append((i / nSampleRate).ToString("R", CultureInfo.InvariantCulture) + "," + astrSamples[i].Trim() + "\n");
-				File.WriteAllText(strFile + ".part", text.ToString());
-				File.Delete(strFile);
-				File.Move(strFile + ".part", strFile);
-				Log("(stored " + astrSamples.Length + " samples in " + strFile + ")");
+				try
+				{
+					StringBuilder text = new StringBuilder();
+					for (int i = 0; i < astrSamples.Length; i++)
+						text.Append((i / nSampleRate).ToString("R", CultureInfo.InvariantCulture) + "," + astrSamples[i].Trim() + "\n");
+					File.WriteAllText(strFile + ".part", text.ToString());
+					File.Delete(strFile);
+					File.Move(strFile + ".part", strFile);
+					Log("(stored " + astrSamples.Length + " samples in " + strFile + ")");
+				}
+				catch (Exception e)
+				{
+					Log("! store failed: " + e.Message);
+				}
 			});
 			saver.IsBackground = true;
 			saver.Start();
