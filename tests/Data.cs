@@ -17,6 +17,18 @@ namespace FBDIMM.Tests
 			":ACQ:POIN? = 128000 | 8000000\n:ACQ:SRAT? = 40E9\n:WAV:POIN? = 128000\n:TER? = 1\n:ATER? = 0\n" +
 			":MEAS:VMAX? = 0.45\n:MEAS:VMIN? = -0.45\n:MEAS:RES? = Frequency(1),1.6E9,1.59E9,1.61E9,1.6E9,1E6,100\n";
 
+		// The signal check's frequency of that signal, a swing for data steps, and the same for a clean 133 MHz clock.
+		public const string Freq = "Frequency(1),1.6E9,1.59E9,1.61E9,1.6E9,1E6,100";
+		public const string Swing = " iSwing=REGULAR iDeemphasisLevel=dB3_5";
+		public const string ClockPlan = "version 1.60\nset Fixture=AMB\nset SignalToMeasure=Clock\nset Speed=133MHz\nset Source=5\n";
+		public const string ClockFreq = "Frequency(1),133E6,132.9E6,133.1E6,133E6,1E4,100";
+
+		// A run of the plan's settings and these tests on the scope with these extra responses.
+		public static HostRun Run(string strTests, string strScope, string strPlan = Plan, string strAnswers = "OK\n")
+		{
+			return HostRun.Start(strPlan + strTests + "\n", Scope + strScope, strAnswers);
+		}
+
 		// The answer of ":MEASure:RESults?" for one measurement.
 		public static string Results(string strName, double nCurrent, double nMin, double nMax, double nMean, double nStd, double nCount)
 		{

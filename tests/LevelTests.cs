@@ -1,19 +1,12 @@
 using Xunit;
+using static FBDIMM.Tests.Data;
 
 namespace FBDIMM.Tests
 {
 	// Jobs 9-31, first half: eye, level and mask tests, each from its step as the host runs it.
 	public class LevelTests
 	{
-		private const string Freq = "Frequency(1),1.6E9,1.59E9,1.61E9,1.6E9,1E6,100";
-		private const string Swing = " iSwing=REGULAR iDeemphasisLevel=dB3_5";
-		private const string ClockPlan = "version 1.60\nset Fixture=AMB\nset SignalToMeasure=Clock\nset Speed=133MHz\nset Source=5\n";
 		private const string ClockScope = ":MEAS:RES? = Frequency(1),133E6,132.9E6,133.1E6,133E6,1E4,100\n";
-
-		private static HostRun Run(string strTest, string strScope, string strPlan = Data.Plan, string strAnswers = "OK\n")
-		{
-			return HostRun.Start(strPlan + strTest + "\n", Data.Scope + strScope, strAnswers);
-		}
 
 		// ":MEASure:RESults?" holding the frequency of the signal check and one measurement.
 		private static string Results(string strName, double nCurrent, double nMin, double nMax, double nMean, double nStd, double nCount)

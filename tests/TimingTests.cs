@@ -4,22 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static FBDIMM.Tests.Data;
 
 namespace FBDIMM.Tests
 {
 	// Jobs 9-31, second half: edge, timing, jitter and SSC tests, each from its step as the host runs it.
 	public class TimingTests
 	{
-		private const string Freq = "Frequency(1),1.6E9,1.59E9,1.61E9,1.6E9,1E6,100";
-		private const string ClockFreq = "Frequency(1),133E6,132.9E6,133.1E6,133E6,1E4,100";
-		private const string Swing = " iSwing=REGULAR iDeemphasisLevel=dB3_5";
-		private const string ClockPlan = "version 1.60\nset Fixture=AMB\nset SignalToMeasure=Clock\nset Speed=133MHz\nset Source=5\n";
 		private const string Edges = ",Rise time(FUNC2),6E-11,5E-11,7E-11,6E-11,5E-12,500,Fall time(FUNC2),7E-11,6E-11,8E-11,7E-11,5E-12,500";
-
-		private static HostRun Run(string strTests, string strScope, string strPlan = Data.Plan, string strAnswers = "OK\n")
-		{
-			return HostRun.Start(strPlan + strTests + "\n", Data.Scope + strScope, strAnswers);
-		}
 
 		private static double Var(HostRun run, string strName)
 		{
