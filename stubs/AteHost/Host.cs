@@ -91,7 +91,7 @@ namespace AutomatedTestEngine
 
 		public void Exit()
 		{
-			Window.Close();
+			if (!Window.IsDisposed) Window.Close();
 			Sink.OnAppExit();
 		}
 
