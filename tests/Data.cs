@@ -29,6 +29,10 @@ namespace FBDIMM.Tests
 			return HostRun.Start(strPlan + strTests + "\n", Scope + strScope, strAnswers);
 		}
 
+		// The eye levels a VDiffPp step reads (POS_0 / NEG_0 maxima, then minima), and an idle link's p-p.
+		public const string EyeLevels = ":MEAS:HIST:MAX? = 0.45 | -0.35\n:MEAS:HIST:MIN? = 0.35 | -0.45\n";
+		public const string IdleResults = ":MEAS:RES? = V p-p(1),0.01,0.009,0.011,0.01,0.001,50\n";
+
 		// The answer of ":MEASure:RESults?" for one measurement.
 		public static string Results(string strName, double nCurrent, double nMin, double nMax, double nMean, double nStd, double nCount)
 		{

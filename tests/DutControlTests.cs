@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static FBDIMM.Tests.Data;
 
 namespace FBDIMM.Tests
 {
@@ -8,8 +9,6 @@ namespace FBDIMM.Tests
 	// check of the first acquisition, as the host runs a plan.
 	public class DutControlTests
 	{
-		private const string EyeLevels = ":MEAS:HIST:MAX? = 0.45 | -0.35\n:MEAS:HIST:MIN? = 0.35 | -0.45\n";
-		private const string IdleResults = ":MEAS:RES? = V p-p(1),0.01,0.009,0.011,0.01,0.001,50\n";
 
 		private static string VDiffPp(int nId, string strSwing)
 		{

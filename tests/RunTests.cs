@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static FBDIMM.Tests.Data;
 
 namespace FBDIMM.Tests
 {
@@ -8,7 +9,6 @@ namespace FBDIMM.Tests
 	public class RunTests
 	{
 		private const string VDiffPp = "CustVDiffPpTest iSwing=REGULAR iDeemphasisLevel=dB3_5";
-		private const string EyeLevels = ":MEAS:HIST:MAX? = 0.45 | -0.35\n:MEAS:HIST:MIN? = 0.35 | -0.45\n";
 
 		[Fact]
 		public void ARunPresetsConfiguresMeasuresReportsAndLogs()
@@ -33,7 +33,7 @@ namespace FBDIMM.Tests
 		public void TheSourceSettingChoosesProbeDirectConnectOrWaveformMemory(string strSource, string strExpected1, string strExpected2)
 		{
 			HostRun run = HostRun.Start(Data.Plan + "set Source=" + strSource + "\ntest 20300 Idle CustVxIdleDiffTest\n",
-				Data.Scope + ":MEAS:RES? = " + Data.Results("V p-p(1)", 0.01, 0.009, 0.011, 0.01, 0.001, 50) + "\n", "OK\n");
+				Data.Scope + Data.IdleResults, "OK\n");
 			Assert.Contains("Test 20300 Idle (trial 1): PASS", run.Output);
 			Assert.Contains(strExpected1, run.Transcript);
 			Assert.Contains(strExpected2, run.Transcript);
@@ -54,7 +54,7 @@ namespace FBDIMM.Tests
 		private static string[] Reuse(params int[] anIds)
 		{
 			string strPlan = Data.Plan + string.Concat(anIds.Select(n => "test " + n + " Idle CustVxIdleDiffTest\n"));
-			HostRun run = HostRun.Start(strPlan, Data.Scope + ":MEAS:RES? = " + Data.Results("V p-p(1)", 0.01, 0.009, 0.011, 0.01, 0.001, 50) + "\n", "OK\n");
+			HostRun run = HostRun.Start(strPlan, Data.Scope + Data.IdleResults, "OK\n");
 			return Regex.Matches(run.RunLog, "^ET: Tid (\\d+),.*Aru (\\w+),", RegexOptions.Multiline).Cast<Match>()
 				.Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).ToArray();
 		}
