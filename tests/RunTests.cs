@@ -42,8 +42,11 @@ namespace FBDIMM.Tests
 		[Fact]
 		public void AMotherboardTriggersAtTheReceiverLevelAndReportsSsc()
 		{
-			HostRun run = HostRun.Start(Data.Plan + "set Fixture=Motherboard\nset RcvTriggerLevel=20\nset XmtRegularSwingTriggerLevel=50\nset PromptPatternChange=False\n" +
+			// A plan without pchkEnableDutControl gets the defaults' False: a motherboard has no DUT console.
+			HostRun run = HostRun.Start(Data.Plan.Replace("set pchkEnableDutControl=False\n", "") + "set Fixture=Motherboard\nset RcvTriggerLevel=20\nset XmtRegularSwingTriggerLevel=50\nset PromptPatternChange=False\n" +
 				"test 30000 VDiffPp " + VDiffPp + "\n", Data.Scope + EyeLevels, "OK\n");
+			Assert.DoesNotContain("Console", run.Output);
+			Assert.Contains("Test 30000 VDiffPp (trial 1): PASS", run.Output);
 			Assert.Contains("> :TRIG:LEV CHAN1,0.02", run.Transcript);
 			Assert.DoesNotContain("CHAN1,0.05", run.Transcript);
 			Assert.Contains("  report: Pattern: (disabled)", run.Output);

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Agilent.Velmevio.Apps.FBDIMM;
 using AutomatedTestEngine;
 using TestStepLib;
-using TestStepLib.ReportHeader;
 using Xunit;
 
 namespace FBDIMM.Tests
@@ -214,13 +213,10 @@ namespace FBDIMM.Tests
 		[Fact]
 		public void ReportHeaderListsTheTestEnvironment()
 		{
-			Find<ComboBox>("pcboOverallDeviceID").Text = "AMB-0042";
-			ReportHeaderGroup[] groups = m_Host.Tab.GetReportHeaderGroups();
-			Assert.Single(groups);
-			Assert.Equal("Test Environment", groups[0].GroupName);
-			ReportHeaderItem[] items = groups[0].ReportHeaderItems.Cast<ReportHeaderItem>().ToArray();
-			Assert.Equal(new[] { "SigTest.exe", "SigTest Template", "Device ID", "User Description", "Environment File" }, items.Select(i => i.Name));
-			Assert.Equal("AMB-0042", items[2].Value);
+			HostRun run = HostRun.Start(Data.Plan + "set pcboOverallDeviceID=AMB-0042\nset pcboOverallDeviceDescription=lab bench 3\ntest 20300 Idle CustVxIdleDiffTest\n",
+				Data.Scope + Data.IdleResults, "OK\n");
+			Assert.Contains("Report header: Test Environment\n  SigTest.exe = \n  SigTest Template = \n  Device ID = AMB-0042\n" +
+				"  User Description = lab bench 3\n  Environment File = jedec_env.py\n[Ask]", run.Output);
 		}
 	}
 }

@@ -106,11 +106,13 @@ namespace FBDIMM.Tests
 		[Fact]
 		public void DutyAndClockFrequencyTakeTheirWorstCase()
 		{
-			HostRun run = Run("test 900 Duty CustDutyTest limit MeasDuty_worst 45 55\ntest 1000 Freq CustClkFrequencyTest limit MeasClkFreq_worst 132.5E6 134E6",
-				":MEAS:RES? = " + ClockFreq + ",Duty cycle(FUNC2),50,48,53,50.2,1,300\n", ClockPlan);
+			HostRun run = Run("test 900 Duty CustDutyTest limit MeasDuty_worst 45 55\ntest 1000 Freq CustClkFrequencyTest limit MeasClkFreq_worst 199.5E6 201E6",
+				":MEAS:RES? = Frequency(1),200E6,199.9E6,200.1E6,200E6,1E4,100,Duty cycle(FUNC2),50,48,53,50.2,1,300\n", ClockPlan.Replace("133MHz", "200MHz"));
+			Assert.Contains("Test filter: Device=AMB, Signal=CLEAN_CLOCK, Speed=200MHz: 200,", run.Output);
+			Assert.Contains("  MeasUI = 5E-09", run.Output);
 			Assert.Contains("Test 900 Duty (trial 1): PASS: MeasDuty_worst = 53 within", run.Output);
 			Assert.Contains("> :MEAS:DUTY FUNC2,Ris", run.Transcript);
-			Assert.Contains("Test 1000 Freq (trial 1): PASS: MeasClkFreq_worst = 132900000 within", run.Output);
+			Assert.Contains("Test 1000 Freq (trial 1): PASS: MeasClkFreq_worst = 199900000 within", run.Output);
 			Assert.Contains("> :MEASure:FREQuency FUNC2,RISing", run.Transcript);
 		}
 

@@ -151,12 +151,19 @@ namespace TestStepLib
 		}
 
 		// The Config value when it is a choice, else the same place in the list, else the default.
+		// While a project loads, a changed choice raises ChoiceChanged as a user's would.
 		public void RefreshFromConfig()
 		{
 			Config config = Config.GetInstance();
 			int nIndex = config.Contains(m_strConfigVar) ? Array.IndexOf(m_astrChoices, config.GetVariable(m_strConfigVar)) : -1;
 			if (nIndex < 0) nIndex = m_nIndex >= 0 ? Math.Min(m_nIndex, m_astrChoices.Length - 1) : m_nDefaultChoiceIndex;
-			if (nIndex >= 0 && nIndex < m_astrChoices.Length) ShowChoice(nIndex);
+			if (nIndex < 0 || nIndex >= m_astrChoices.Length) return;
+			Control tab = Parent;
+			while (tab != null && !(tab is CustomDeviceDescription)) tab = tab.Parent;
+			if (tab != null && ((CustomDeviceDescription) tab).LoadingProject)
+				m_Combo.SelectedIndex = nIndex;
+			else
+				ShowChoice(nIndex);
 		}
 
 		private void ShowChoice(int nIndex)
@@ -224,12 +231,17 @@ namespace TestStepLib.Objects
 		}
 	}
 
-	// A text box whose text goes into the report header.
-	public class PersistentTextbox : TextBox, IProvideReportHeaderItem
+	// A text box whose text goes into the report header; a loaded project gives it under the control's name.
+	public class PersistentTextbox : TextBox, IProvideReportHeaderItem, IPersistentControl
 	{
 		public string ReportHeaderName { get; set; }
 		public string RemoteLabel { get; set; }
 		public string RemoteDescription { get; set; }
+
+		public void RefreshFromConfig()
+		{
+			if (Config.GetInstance().Contains(Name)) Text = Config.GetInstance().GetVariable(Name);
+		}
 
 		public ReportHeaderItem GetHeaderItem()
 		{
@@ -237,12 +249,18 @@ namespace TestStepLib.Objects
 		}
 	}
 
-	// An editable combo box of Choices whose text goes into the report header.
-	public class PersistentCfgCombo : ComboBox, IProvideReportHeaderItem
+	// An editable combo box of Choices whose text goes into the report header; a loaded project gives
+	// the text under the control's name.
+	public class PersistentCfgCombo : ComboBox, IProvideReportHeaderItem, IPersistentControl
 	{
 		public string ReportFieldName { get; set; }
 		public string RemoteLabel { get; set; }
 		public string RemoteDescription { get; set; }
+
+		public void RefreshFromConfig()
+		{
+			if (Config.GetInstance().Contains(Name)) Text = Config.GetInstance().GetVariable(Name);
+		}
 
 		public string[] Choices
 		{

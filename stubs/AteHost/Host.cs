@@ -14,6 +14,7 @@ using AgilentATE.Framework.FW;
 using AgtAppUtilClass;
 using TestStepLib;
 using TestStepLib.Objects;
+using TestStepLib.ReportHeader;
 using TestStepLib.Steps;
 
 namespace AutomatedTestEngine
@@ -131,10 +132,19 @@ namespace AutomatedTestEngine
 
 			if (strVersion != null && !Sink.OnLoadProject(new Version(strVersion)))
 				Console.WriteLine("Project version " + strVersion + " refused by the app: its settings are not applied.");
-			else if (settings.Count > 0)
+			else
+			{
+				Config.GetInstance().Load(Path.Combine(Settings.GetInstance().AppDir, "FBDIMM.cfg"));	// a project holds every setting
 				Tab.LoadProject(settings);
+			}
 			Application.DoEvents();
 			if (tests.Count == 0) return true;
+			foreach (ReportHeaderGroup group in Tab.GetReportHeaderGroups())
+			{
+				Console.WriteLine("Report header: " + group.GroupName);
+				foreach (ReportHeaderItem item in group.ReportHeaderItems)
+					Console.WriteLine("  " + item.Name + " = " + item.Value);
+			}
 
 			TestStep[] aRegistered = new TestStep[s_astrRegistrationSteps.Length];
 			Test first = (Test) ((object[]) tests[0])[0];
