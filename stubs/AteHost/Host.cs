@@ -29,6 +29,7 @@ namespace AutomatedTestEngine
 		public readonly Form Window;
 		public readonly ArrayList Filters = new ArrayList();
 		private Evaluator m_Eval = new Evaluator();
+		private readonly string m_strDefaultsFile;	// the app's settings defaults
 
 		[STAThread]
 		public static int Main(string[] astrArgs)
@@ -61,7 +62,8 @@ namespace AutomatedTestEngine
 			Settings.GetInstance().AppDir = strAppDir;
 			Settings.GetInstance().ReportFilesDir = Path.GetFullPath(strReportDir);
 			UserMsg.LogFile = Path.Combine(strReportDir, "RunLog.txt");
-			Config.GetInstance().Load(Path.Combine(strAppDir, "FBDIMM.cfg"));
+			m_strDefaultsFile = Path.Combine(strAppDir, "FBDIMM.cfg");
+			Config.GetInstance().Load(m_strDefaultsFile);
 			IO.Scope = new Sicl(strScopeFile, Path.Combine(strReportDir, "ScopeTranscript.txt"));
 
 			App = Assembly.LoadFrom(Path.Combine(strAppDir, "FBDIMM.dll"));
@@ -134,7 +136,7 @@ namespace AutomatedTestEngine
 				Console.WriteLine("Project version " + strVersion + " refused by the app: its settings are not applied.");
 			else
 			{
-				Config.GetInstance().Load(Path.Combine(Settings.GetInstance().AppDir, "FBDIMM.cfg"));	// a project holds every setting
+				Config.GetInstance().Load(m_strDefaultsFile);	// a project holds every setting
 				Tab.LoadProject(settings);
 			}
 			Application.DoEvents();
