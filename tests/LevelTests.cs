@@ -126,6 +126,11 @@ namespace FBDIMM.Tests
 			Assert.Contains("/masks/FBD_JEDEC_RX.msk'", run.Transcript);
 			Assert.Contains("> :MTES:SCAL:X1 -104.17E-12", run.Transcript);
 			Assert.Contains("  MaskFailures = 3\n", run.Output);
+			Assert.Contains("  MeasUI = 2.0833333333333334E-10\n", run.Output);
+
+			run = Run("test 21200 Mask CustMaskTest iTxRx=TX iBitType=TRANSITION" + Swing, ":MTES:COUN:FAIL? TOTAL = 0\n:MTES:COUN:WAV? = 500\n",
+				Data.Plan + "set Speed=4.0Gb/s\nset pchkVerifySpeed=False\n");
+			Assert.Contains("> :MTES:SCAL:X1 -125E-12\n> :MTES:SCAL:XDEL 250E-12", run.Transcript.Replace("\r", ""));
 		}
 
 		[Fact]

@@ -23,6 +23,12 @@ namespace FBDIMM.Tests
 			Assert.Contains("> :TRIG:LEV CHAN1,0.05", run.Transcript);
 			Assert.Contains("  report: Speed: 3.22GHz\n  report: Pattern: 0x0002CD0D\n  report: Deembed: 0dB\n  report: Thresh: Middle +/- 40%\n  report: Depth : 128Kpts", run.Output);
 			Assert.Matches(new Regex("^ER: Tid 20000,.*\n(.*\n)*ET: Tid 20000,.*Aru NONE,(.*\n)*XT: Tid 20000,(.*\n)*XR: Tid 20000,", RegexOptions.Multiline), run.RunLog);
+			Assert.Contains("> :MEAS:DEF THR,VOLT,0.36,0,-0.36,ALL", run.Transcript);
+
+			// The thresholds lie the configured percentage of the amplitude either side of the middle.
+			run = HostRun.Start(Data.Plan + "set MeasurementThresholdPercentage=5\ntest 20000 VDiffPp " + VDiffPp + "\n", Data.Scope + EyeLevels, "OK\n");
+			Assert.Contains("> :MEAS:DEF THR,VOLT,0.045,0,-0.045,ALL", run.Transcript);
+			Assert.Contains("  report: Thresh: Middle +/- 5%", run.Output);
 		}
 
 		[Theory]

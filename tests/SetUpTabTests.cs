@@ -166,6 +166,16 @@ namespace FBDIMM.Tests
 			template.Text = "/opt/sigtest/FBD_SSC.dat";
 			Raise(template, "Leave");
 			Assert.Equal("/opt/sigtest/FBD_SSC.dat", Config.GetInstance().GetVariable("SigTestTemplate"));
+
+			// The environment's Select opens in the app's ctc folder, where the environment files live.
+			string strFolder = null;
+			Func<Control, Control> folderBox = null;
+			folderBox = c => c.GetType().Name == "DirComboBox" ? c : c.Controls.Cast<Control>().Select(folderBox).FirstOrDefault(x => x != null);
+			Timer close = new Timer { Interval = 1000 };
+			close.Tick += (s, e) => { close.Stop(); Form dialog = Application.OpenForms.Cast<Form>().Last(); strFolder = folderBox(dialog).Text; dialog.Close(); };
+			close.Start();
+			Find<Button>("btnEnvironment").PerformClick();
+			Assert.Equal("ctc", strFolder);
 		}
 
 		[Fact]

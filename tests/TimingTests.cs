@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -178,6 +179,14 @@ namespace FBDIMM.Tests
 			Assert.Contains("Unit interval: 50.00 ps", strHtml);	// two samples of 25 ps between crossings
 
 			run = Run(SscTest, Square, SigTestPlan("MinSwing=0.9\nMaxSwing=1.2\n"));
+			Assert.Contains("FAIL: SSCOnResult = 0", run.Output);
+
+			// A SigTest that ends without a verdict (its page holds only an error) fails the test.
+			string strNoVerdict = Path.Combine(Path.GetTempPath(), "fbdimm-" + Guid.NewGuid().ToString("N") + ".sh");
+			File.WriteAllText(strNoVerdict, "#!/bin/sh\nwhile [ $# -gt 0 ]; do [ \"$1\" = /s ] && BASE=\"${2%.csv}\"; shift; done\n" +
+				"echo '<p>Error: template not read</p>' > \"$BASE.html\"; : > \"${BASE}Eye.png\"; : > \"${BASE}TransitionEye.png\"\n");
+			Process.Start("chmod", "+x " + strNoVerdict).WaitForExit();
+			run = Run(SscTest, Square, SigTestPlan("MinSwing=0.5\nMaxSwing=1.2\n").Replace(Path.Combine(HostRun.AppDir, "SigTest.exe"), strNoVerdict));
 			Assert.Contains("FAIL: SSCOnResult = 0", run.Output);
 		}
 

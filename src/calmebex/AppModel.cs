@@ -71,7 +71,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					case FBDType.ESpeed.Gbs_4_8:
 						if (DutModel.I().Signal == FBDType.ESignal.DATA)
 						{
-							m_nUnitInterval = 2.08e-10;
+							m_nUnitInterval = 1 / 4.8e9;
 						}
 						else
 						{
@@ -1582,7 +1582,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					break;
 				case FBDType.ESpeed.Gbs_4_0:
 					Scope.Output(":MTES:SCAL:X1 -125E-12");
-					Scope.Output(":MTES:SCAL:XDEL 250.5E-12");
+					Scope.Output(":MTES:SCAL:XDEL 250E-12");
 					break;
 				case FBDType.ESpeed.Gbs_4_8:
 					Scope.Output(":MTES:SCAL:X1 -104.17E-12");
@@ -2177,7 +2177,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					ReadTrendDataFromScope(
 						Scope,
 						ref msTrendData, ref msTrendSize,
-						ref msTrendYOrg, ref msTrendYInc, ref msTrendXOrg, ref msTrendXInc
+						ref msTrendXOrg, ref msTrendXInc, ref msTrendYOrg, ref msTrendYInc
 					);
 					m_nCumulativeRefClkUI += observer.ProcessAcquisition(msTrendData, 0, ((int) msTrendSize) - 1);
 
@@ -2414,7 +2414,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			int iPass = strResult.IndexOf("Pass");
 			int iFail = strResult.IndexOf("Fail");
 			bool bSigTestCaysPass;
-			if (iFail < 0)
+			if (iFail < 0 && iPass >= 0)
 			{
 				// An infinite value in the results indicates an irregular run;
 				// let the user decide after inspecting the result file.
@@ -3258,7 +3258,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			m_nStandardMiddleThreshold = nVMin + OneHundredPercent / 2.0;
 
 			// Configured percentage of the amplitude on either side of the middle
-			double dDeltaFromMiddle = double.Parse ("0." + FBDUtils.GetConfigVal("MeasurementThresholdPercentage"));
+			double dDeltaFromMiddle = double.Parse (FBDUtils.GetConfigVal("MeasurementThresholdPercentage")) / 100;
 			m_nStandardUpperThreshold = m_nStandardMiddleThreshold + (OneHundredPercent * dDeltaFromMiddle);
 			m_nStandardLowerThreshold = m_nStandardMiddleThreshold - (OneHundredPercent * dDeltaFromMiddle);
 

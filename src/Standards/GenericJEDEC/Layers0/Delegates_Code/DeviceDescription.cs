@@ -1085,7 +1085,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             System.Windows.Forms.OpenFileDialog ofd = new OpenFileDialog();
             ofd.Multiselect = false;
             ofd.Filter = "CTC Environment Files (*_env.py)|*_env.py";
-            ofd.InitialDirectory = FBDUtils.MakeCmdCtcPathFile();
+            ofd.InitialDirectory = FBDType.AppCtcRoot;
             ofd.Title = "Select CTC Environment File";
 
             if (ofd.ShowDialog() == DialogResult.OK)
