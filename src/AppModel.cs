@@ -1818,10 +1818,10 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			return true;
 		}
 
-		private static double CalcRemainingAcqsNeeded(double nNumTransitonsRequired, double nNumTransitionsSoFar, double nNumAcqsSoFar)
+		private static double CalcRemainingAcqsNeeded(double nNumTransitionsRequired, double nNumTransitionsSoFar, double nNumAcqsSoFar)
 		{
 			double nTransitionsPerAcq = nNumTransitionsSoFar / nNumAcqsSoFar;
-			double n = (nNumTransitonsRequired - nNumTransitionsSoFar) / (nTransitionsPerAcq + 1);
+			double n = (nNumTransitionsRequired - nNumTransitionsSoFar) / (nTransitionsPerAcq + 1);
 			if (n < 10)
 			{
 				return n;
@@ -2212,25 +2212,25 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			if (nSelectedRenderGraph == 2 || nSelectedRenderGraph == 5)
 			{
 				// create the  image filename
-				string filteredReponsePngFile = FBDType.ReportFilesDir + "FilterResponse.png";
-				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, filteredReponsePngFile);
-				m_CurrentTestStep.ReportImageFile(filteredReponsePngFile, "Reference Clock Filter Response.", true, false, false);
+				string strPngFile = FBDType.ReportFilesDir + "FilterResponse.png";
+				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, strPngFile);
+				m_CurrentTestStep.ReportImageFile(strPngFile, "Reference Clock Filter Response.", true, false, false);
 			}
 
 			if (nSelectedRenderGraph == 3 || nSelectedRenderGraph == 5)
 			{
 				// create the  image filename
-				string filteredReponsePngFile = FBDType.ReportFilesDir + "TieSpectra.png";
-				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, filteredReponsePngFile);
-				m_CurrentTestStep.ReportImageFile(filteredReponsePngFile, "Reference Clock TIE Spectra.", true, false, false);
+				string strPngFile = FBDType.ReportFilesDir + "TieSpectra.png";
+				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, strPngFile);
+				m_CurrentTestStep.ReportImageFile(strPngFile, "Reference Clock TIE Spectra.", true, false, false);
 			}
 
 			if (nSelectedRenderGraph == 4 || nSelectedRenderGraph == 5)
 			{
 				// create the  image filename
-				string filteredReponsePngFile = FBDType.ReportFilesDir + "TieWaveforms.png";
-				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, filteredReponsePngFile);
-				m_CurrentTestStep.ReportImageFile(filteredReponsePngFile, "Reference Clock Unfiltered and Filtered TIE Waveforms.", true, false, false);
+				string strPngFile = FBDType.ReportFilesDir + "TieWaveforms.png";
+				TestStepLib.AteFileManager.Instance.RegisterFileForDeletion(m_CurrentTestStep.Test, strPngFile);
+				m_CurrentTestStep.ReportImageFile(strPngFile, "Reference Clock Unfiltered and Filtered TIE Waveforms.", true, false, false);
 			}
 
 			// Don't keep the debugging log of the jitter filter
@@ -2413,7 +2413,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 			int iPass = strResult.IndexOf("Pass");
 			int iFail = strResult.IndexOf("Fail");
-			bool bSigTestCaysPass;
+			bool bSigTestSaysPass;
 			if (iFail < 0 && iPass >= 0)
 			{
 				// An infinite value in the results indicates an irregular run;
@@ -2430,16 +2430,16 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 						"Possible SigTest Problem",
 						MessageBoxButtons.YesNo,
 						MessageBoxDefaultButton.Button2);
-					bSigTestCaysPass = ret == DialogResult.Yes;
+					bSigTestSaysPass = ret == DialogResult.Yes;
 				}
 				else
 				{
-					bSigTestCaysPass = true;
+					bSigTestSaysPass = true;
 				}
 			}
 			else
 			{
-				bSigTestCaysPass = iPass >= 0 && iPass < iFail;
+				bSigTestSaysPass = iPass >= 0 && iPass < iFail;
 			}
 
 			// Make paths in the result file relative to the report directory
@@ -2457,12 +2457,12 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			m_CurrentTestStep.ReportImageFile(strAsyncBitsPng, "SSC On Transition Eye.", false, false, false);
 
 			// Set up report variables
-			String strResultString = bSigTestCaysPass ? "Pass" : "Fail";
+			String strResultString = bSigTestSaysPass ? "Pass" : "Fail";
 			FBDUtils.SetConfigVal("SSC_Result", strResultString);
 
 			FBDUtils.SetConfigVal("SigTestResultPath", FBDType.ReportFilesDir + m_CurrentTestStep.Test.Header.ID + "_" + "<trial#>" + "_" + "SscOn.html");
 
-			Eval.SetVar("SSCOnResult", bSigTestCaysPass ? 1 : 0);
+			Eval.SetVar("SSCOnResult", bSigTestSaysPass ? 1 : 0);
 
 			return true;
 		}

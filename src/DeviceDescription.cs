@@ -315,7 +315,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             this.optSignal.ReportFieldName = "";
             this.optSignal.Size = new System.Drawing.Size(116, 21);
             this.optSignal.TabIndex = 2;
-            this.optSignal.ChoiceChanged += new System.ComponentModel.CancelEventHandler(this.pcboSignal_ChoiceChanged);
+            this.optSignal.ChoiceChanged += new System.ComponentModel.CancelEventHandler(this.optSignal_ChoiceChanged);
             this.optSignal.RemoteLabel = this.lblSignalToMeasure.Text;
             this.optSignal.RemoteDescription = "Type of signal to test.";
             // 
@@ -734,7 +734,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             ResetConnectionStatus();
         }
 
-        private void pcboSignal_ChoiceChanged(object sender, System.ComponentModel.CancelEventArgs e)
+        private void optSignal_ChoiceChanged(object sender, System.ComponentModel.CancelEventArgs e)
         {
             UpdateSignal(e);
         }
@@ -991,7 +991,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
         private void UpdateModel()
         {
             bool bVerifySpeed = pchkVerifySpeed.Checked;
-            bool bDutControleEnabled = pchkEnableDutControl.Checked;
+            bool bDutControlEnabled = pchkEnableDutControl.Checked;
             bool bAutomateDutCommands = pchkAutomateDutCommands.Checked;
             bool bKeepConsoleOnTop = pchkKeepConsoleOnTop.Checked;
             string strEnvironment = txtEnvironment.Text;
@@ -999,7 +999,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             mSynchModelToControls();
 
             AppModel.I().VerifySpeed = bVerifySpeed;
-            DutModel.I().DutControlEnabled = bDutControleEnabled;
+            DutModel.I().DutControlEnabled = bDutControlEnabled;
             DutModel.I().AutomateDutControl = bAutomateDutCommands;
             DutModel.I().KeepConsoleOnTop = bKeepConsoleOnTop;
             DutModel.I().Environment = strEnvironment;

@@ -251,7 +251,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             return eResult;
         }
 
-        private FBDType.EResult SetDeempahsis()
+        private FBDType.EResult SetDeemphasis()
         {
             FBDType.EResult eResult;
             if (m_eDeemphasisRequested == FBDType.EDeemphasis.dB0)
@@ -397,7 +397,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
                 return eResult;
             }
 
-            eResult = SetDeempahsis();
+            eResult = SetDeemphasis();
             if (eResult < FBDType.EResult.SUCCESS)
             {
                 return eResult;

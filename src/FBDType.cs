@@ -192,9 +192,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	// Conversions between enum values and their text
 
-	public static string ToString (ESsc eSwing)
+	public static string ToString (ESsc eSsc)
 		{
-		switch (eSwing)
+		switch (eSsc)
 			{
 			case ESsc.OFF:		return "Off";
 			case ESsc.ON:		return "On";
