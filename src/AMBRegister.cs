@@ -87,7 +87,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
              */
             bool    bBoundsOk
                 =   nLSB >= 0
-                &&  ((ulong) (long) nMSB <= (ulong) ((int) m_eSize - 1L))
+                &&  nMSB <= (int) m_eSize - 1
                 &&  nMSB >= nLSB;
 
             bool    bValueFits
@@ -108,7 +108,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             for(int i = 0; i < (int) m_eSize; ++i)
             {
                 if(i < nLSB || i > nMSB)
-                    nZeroMask |= (((ulong) 0x1) << i);
+                    nZeroMask |= (1UL << i);
             }
 
             m_nValue &= nZeroMask;

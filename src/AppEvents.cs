@@ -13,12 +13,12 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		public override void OnAppStartup()
 		{
 			// load all the things
-			AppModel appModel = AppModel.I();
+			AppModel.I();
 
-			DutModel dutModel = DutModel.I();
+			DutModel.I();
 
             // This will create the instance of the jitter filter so the software will crash first thing if there is an installation problem
-            AgtAppUtilClass.MatLabJitterFilter jitterFilter = AgtAppUtilClass.MatLabJitterFilter.I();
+            MatLabJitterFilter.I();
 
 		} // OnAppStartup
 
@@ -45,12 +45,10 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		public override void OnAppExit()
 		{
 
-            DutModel dutModel = DutModel.I();
-			dutModel.OnAppExit();
+			DutModel.I().OnAppExit();
 
             // Free up any memory allocated for the jitter filter
-            AgtAppUtilClass.MatLabJitterFilter jitterFilter = AgtAppUtilClass.MatLabJitterFilter.I();
-            jitterFilter.Terminate();
+            MatLabJitterFilter.I().Terminate();
         } // OnAppExit
         
     } // AppEvents

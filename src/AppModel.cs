@@ -1343,9 +1343,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			);
 			if (!bResult) return false;
 
-			double nAmplitude = 300.0e-3;
+			double nSwing = 300.0e-3;
 			double nTr = Eval.GetVar("MeasTEdge_mean"); // In seconds
-			double nSwing = nAmplitude;
 			double nEmphasis = nSwing / (nTr / 1e-9);
 
 			if (bCalculateMeanOnly)
@@ -1670,8 +1669,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			string strRange = "";
 
 			// Recover the clock at the data rate (or clock rate) of the selected speed.
-			FBDType.ESpeed eSpeed = Speed;
-			switch (eSpeed)
+			switch (Speed)
 			{
 				case FBDType.ESpeed.Gbs_3_2:
 					if (DutModel.I().Signal == FBDType.ESignal.DATA)
@@ -2841,8 +2839,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		{
 			if (DutModel.I().Signal == FBDType.ESignal.DATA)
 			{
-				FBDType.ESpeed eSpeed = Speed;
-				switch (eSpeed)
+				switch (Speed)
 				{
 					case FBDType.ESpeed.Gbs_3_2:
 						return "50.0E-12";
@@ -2858,8 +2855,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			}
 			else
 			{
-				FBDType.ESpeed eSpeed = Speed;
-				switch (eSpeed)
+				switch (Speed)
 				{
 					case FBDType.ESpeed.Gbs_3_2:
 						return "625.0E-12";

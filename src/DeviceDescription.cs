@@ -155,11 +155,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			TEGroup.GroupName = "Test Environment";
 
 			ArrayList StatesHeaderItems = new ArrayList();   // The ReportHeader will make a copy of this at construction.
-			bool bResult = false;
 			foreach (Control c in Controls)
 			{
-				bool b = RecursiveHandleControls(StatesHeaderItems, c);
-				bResult = bResult || b;
+				RecursiveHandleControls(StatesHeaderItems, c);
 			}
 
 			TEGroup.ReportHeaderItems = StatesHeaderItems;
@@ -178,7 +176,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				{
 					if (i.Equals(typeof(TestStepLib.Objects.IProvideReportHeaderItem)))
 					{
-						found = true;;
+						found = true;
 						break;
 					}
 				}
@@ -687,8 +685,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
             // The initial configuration of the application will be to do "all tests" for the
             // default settings. So, we should make sure the UI reflects that.
-            CancelEventArgs CancelEventStub = new CancelEventArgs();
-            ApplyTestFilter(CancelEventStub, false, false);
+            ApplyTestFilter(new CancelEventArgs(), false, false);
 
         }
 
@@ -972,8 +969,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             }
 
             string strFilterName = "Device=" + selectedFixture + ", Signal=" + selectedSignal + ", Speed=" + FBDType.ToString(selectedSpeed, selectedSignal);
-            TestFilter result = new TestFilter(TestIDs, strFilterName);
-            return result;
+            return new TestFilter(TestIDs, strFilterName);
         }
 
         protected override TestFilter mOnNeedStartupFilter()

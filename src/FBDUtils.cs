@@ -274,7 +274,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			terValue = IO.Scope.QueryBool(":TER?");
 			aterValue = IO.Scope.QueryBool(":ATER?");
 			bool TrigSeen = (terValue && !aterValue);
-			AnyTrigs = (terValue ? true : aterValue);
+			AnyTrigs = terValue || aterValue;
 
 			return TrigSeen;
 		}
@@ -362,8 +362,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				//convert the string to kpoints
 				try
 				{
-					String memToTestS = FBDUtils.GetConfigVal("MemoryDepth");
-                    double memToTest = 1000*double.Parse( memToTestS );
+                    double memToTest = 1000*double.Parse( MemoryDepthS );
 					if( memToTest > 10000000 )
 					{
 						MemoryDepthD = 10000000;
