@@ -210,7 +210,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				"Atc " + m_nClockTriggerLevel + "," +
 				"Aotl " + m_nOptimumTriggerLevelLowerChannel + "," +
 				"Aotu " + m_nOptimumTriggerLevelUpperChannel + "," +
-				"Ato " + Scope.Timeout / 60000 + "," +
+				"Ato " + Scope.Timeout / FBDType.N_TIME_1_MIN + "," +
 				"Dsc " + DutModel.I().DutSupportsCtc + "," +
 				"Dce " + DutModel.I().DutControlEnabled + "," +
 				"Dac " + DutModel.I().AutomateDutControl + "," +
@@ -520,8 +520,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			m_eAcqState = FBDType.EAcqState.NEW_SIGNAL;
 			m_eLastAcqSwing = FBDType.ESwing.UNKNOWN;
 			m_PreviousTestId = 0;
-			m_nOptimumTriggerLevelLowerChannel = 999.0;
-			m_nOptimumTriggerLevelUpperChannel = 999.0;
+			m_nOptimumTriggerLevelLowerChannel = FBDType.N_BOGUS_VALUE;
+			m_nOptimumTriggerLevelUpperChannel = FBDType.N_BOGUS_VALUE;
 
 			// Configure test environment parameters
 			m_Eval = eval;
@@ -966,7 +966,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				FBDType.AcqParmsDut dutParms = new FBDType.AcqParmsDut();
 				dutParms.Swing = eSwing;
 				dutParms.Deemphasis = eDeemphasis;
-				dutParms.Pattern = new FBDType.IbistPattern("0x00AAAAAA");
+				dutParms.Pattern = new FBDType.IbistPattern(FBDType.STR_IBIST_PATTERN_1010);
 				FBDType.EResult eResult = Acquire(FBDType.ESignalHalf.BOTH, dutParms, scopeParms);
 				if (eResult < FBDType.EResult.INFO_NO_ACTION_TAKEN) return false;
 			}
@@ -1008,7 +1008,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				FBDType.AcqParmsDut dutParms = new FBDType.AcqParmsDut();
 				dutParms.Swing = eSwing;
 				dutParms.Deemphasis = eDeemphasis;
-				dutParms.Pattern = new FBDType.IbistPattern("0x00AAAAAA");
+				dutParms.Pattern = new FBDType.IbistPattern(FBDType.STR_IBIST_PATTERN_1010);
 				scopeParms.SampleRate = Double.Parse(FBDUtils.GetConfigVal("SampleRate"));
 				FBDType.EResult eResult = Acquire(FBDType.ESignalHalf.BOTH, dutParms, scopeParms);
 				if (eResult < FBDType.EResult.INFO_NO_ACTION_TAKEN) return false;
@@ -1324,8 +1324,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 				Scope.Output(
 					":MEAS:DEF THR,VOLT," +
-					0.150 + ",0," +
-					-0.150 + ",ALL"
+					FBDType.N_ERDIFF_UPPER_THRESHOLD + ",0," +
+					FBDType.N_ERDIFF_LOWER_THRESHOLD + ",ALL"
 				);
 				Scope.Output(":MEAS:JITT:STAT ON");
 			}
@@ -1335,7 +1335,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				AgtAppUtilClass.UserMsg.Tell("Invalid request...cannot reuse setup", AgtAppUtilClass.UserMsg.EMsgType.Debug);
 			}
 
-			m_strThresholdDescr = 0.150 + "," + -0.150;
+			m_strThresholdDescr = FBDType.N_ERDIFF_UPPER_THRESHOLD + "," + FBDType.N_ERDIFF_LOWER_THRESHOLD;
 
 			Scope.Output(":MEAS:" + strEdge + " " + m_strDiffSource);
 			bool bResult = CUST_GetMeasStatsStep.s_obj.Execute(
@@ -1546,8 +1546,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				if (eAuthority == FBDType.EAuthority.SIGTEST)
 				{
 					// Reset any PC scaling
-					SetProbeExternalGain(0.0);
-					scopeParms.Deembed = 0.0;
+					SetProbeExternalGain(FBDType.N_DEEMBED_OFF);
+					scopeParms.Deembed = FBDType.N_DEEMBED_OFF;
 				}
 
 				FBDType.AcqParmsDut dutParms = new FBDType.AcqParmsDut();
@@ -1675,7 +1675,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					if (DutModel.I().Signal == FBDType.ESignal.DATA)
 					{
 						strFreq = "3.2E+09";
-						strRange = "11E+06";
+						strRange = FBDType.STR_CLOCK_RECOVERY_LOOP_BANDWIDTH_3_2GB;
 					}
 					else
 					{
@@ -1686,7 +1686,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					if (DutModel.I().Signal == FBDType.ESignal.DATA)
 					{
 						strFreq = "4.0E+09";
-						strRange = "33E+06";
+						strRange = FBDType.STR_CLOCK_RECOVERY_LOOP_BANDWIDTH_4_0GB;
 					}
 					else
 					{
@@ -1697,7 +1697,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					if (DutModel.I().Signal == FBDType.ESignal.DATA)
 					{
 						strFreq = "4.8E+09";
-						strRange = "22E+06";
+						strRange = FBDType.STR_CLOCK_RECOVERY_LOOP_BANDWIDTH_4_8GB;
 					}
 					else
 					{
@@ -1710,9 +1710,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			}
 
 			Scope.Output(
-				":MEASure:CLOCk:METHod SOPLL," +
+				":MEASure:CLOCk:METHod " + FBDType.STR_CLOCK_RECOVERY_METHOD + "," +
 				strFreq + "," +
-				strRange + ",0.54"
+				strRange + "," + FBDType.STR_CLOCK_RECOVERY_DAMPING_FACTOR_MIN
 			);
 
 			return FBDType.EResult.SUCCESS;
@@ -2272,8 +2272,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				dutParms.SSC = FBDType.ESsc.ON;
 
 				// Process in volts
-				SetProbeExternalGain(0.0);
-				scopeParms.Deembed = 0.0;
+				SetProbeExternalGain(FBDType.N_DEEMBED_OFF);
+				scopeParms.Deembed = FBDType.N_DEEMBED_OFF;
 
 				eResult = Acquire(FBDType.ESignalHalf.BOTH, dutParms, scopeParms);
 				if (eResult < FBDType.EResult.INFO_NO_ACTION_TAKEN) return false;
@@ -2304,28 +2304,28 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			bool bResult;
 
 			// 1) Wait for deletion of possibly still existing file from a previous SSC_ON_test
-			bResult = FBDUtils.WaitForFileDeletion(strSaveSignalFile, 60000, 1000);
+			bResult = FBDUtils.WaitForFileDeletion(strSaveSignalFile, FBDType.N_TIME_1_MIN, FBDType.N_TIME_1_SEC);
 			if (bResult == false)
 			{
 				AgtAppUtilClass.UserMsg.Tell("Failed to reset previous SSC ON test results.", AgtAppUtilClass.UserMsg.EMsgType.Failure);
 				return false;
 			}
 			// 2) Wait for existence of new file
-			bResult = FBDUtils.WaitForFileCreation(strSaveSignalFile, 60000, 1000);
+			bResult = FBDUtils.WaitForFileCreation(strSaveSignalFile, FBDType.N_TIME_1_MIN, FBDType.N_TIME_1_SEC);
 			if (bResult == false)
 			{
 				AgtAppUtilClass.UserMsg.Tell("Timed out waiting for the scope to start saving the acquisition.", AgtAppUtilClass.UserMsg.EMsgType.Failure);
 				return false;
 			}
 			// 3) Wait for completion of new file
-			bResult = FBDUtils.WaitForFileCompletion(strSaveSignalFile, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), 1000);
+			bResult = FBDUtils.WaitForFileCompletion(strSaveSignalFile, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), FBDType.N_TIME_1_SEC);
 			if (bResult == false)
 			{
 				AgtAppUtilClass.UserMsg.Tell("Timed out waiting for the scope to finish saving the acquisition.", AgtAppUtilClass.UserMsg.EMsgType.Failure);
 				return false;
 			}
 
-			FBDUtils.Sleep(1000);
+			FBDUtils.Sleep(FBDType.N_TIME_1_SEC);
 
 			// We are passing period in picoseconds
 			double nSamplingPeriod = (1 / scopeParms.SampleRate) / 1E-12;
@@ -2354,7 +2354,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				return false;
 			}
 
-			FBDUtils.Sleep(1000);
+			FBDUtils.Sleep(FBDType.N_TIME_1_SEC);
 
 			// Result file creation does not happen synchronously with SigTest exit...
 			// Wait for it, and ask the user whether to keep waiting.
@@ -2363,7 +2363,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			while (!bResult)
 			{
 				bResult = FBDUtils.WaitForFileCreation(strResultFile
-					, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), 1000);
+					, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), FBDType.N_TIME_1_SEC);
 				if (bResult == false)
 				{
 					DialogResult answer = AgtAppUtilClass.UserMsg.Ask(
@@ -2386,7 +2386,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			while (!bResult)
 			{
 				bResult = FBDUtils.WaitForFileCompletion(strResultFile
-					, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), 1000);
+					, FBDUtils.GetTimeoutToUse(FBDUtils.GetRequestedMemoryDepth(), true), FBDType.N_TIME_1_SEC);
 				if (bResult == false)
 				{
 					DialogResult answer = AgtAppUtilClass.UserMsg.Ask(
@@ -2596,7 +2596,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					// Check the signal on a short acquisition first
 					m_eAcqState = FBDType.EAcqState.CHECKING_SIGNAL;
 					double nOriginalMemoryDepth = scopeParms.MemoryDepth;
-					scopeParms.MemoryDepth = 10000;
+					scopeParms.MemoryDepth = FBDType.N_MIN_ACQDEPTH_TO_CATCH_SYNC_PATTERN;
 					eResult = Acquire(FBDType.ESignalHalf.BOTH, dutParms, scopeParms);
 					if (eResult < FBDType.EResult.INFO_NO_ACTION_TAKEN) return eResult;
 
@@ -2636,8 +2636,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					m_eLastAcqSwing != dutParms.Swing)
 				{
 					m_eAcqState = FBDType.EAcqState.NEW_SIGNAL;
-					m_nOptimumTriggerLevelLowerChannel = 999.0;
-					m_nOptimumTriggerLevelUpperChannel = 999.0;
+					m_nOptimumTriggerLevelLowerChannel = FBDType.N_BOGUS_VALUE;
+					m_nOptimumTriggerLevelUpperChannel = FBDType.N_BOGUS_VALUE;
 					return Acquire(eSignalHalf, dutParms, scopeParms);
 				}
 
@@ -2694,9 +2694,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				// Scale vertically on a (possibly reduced) acquisition
 				FBDType.AcqParmsScope scalingParms = new FBDType.AcqParmsScope(scopeParms);
 				bool bScaleWithFullAcq = Boolean.Parse(FBDUtils.GetConfigVal("ScaleWithFullAcq"));
-				if (!bScaleWithFullAcq && scalingParms.MemoryDepth > 128000)
+				if (!bScaleWithFullAcq && scalingParms.MemoryDepth > FBDType.N_PREFERRED_MAX_DEPTH_FOR_EDR)
 				{
-					scalingParms.MemoryDepth = 128000;
+					scalingParms.MemoryDepth = FBDType.N_PREFERRED_MAX_DEPTH_FOR_EDR;
 				}
 				Scope.Output(":ACQuire:SRATE " + scalingParms.SampleRate);
 				Scope.Output(":ACQuire:POINts " + scalingParms.MemoryDepth);
@@ -2788,7 +2788,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		private double m_nLastAcqMemoryDepth = 0.0;
 		private FBDType.ESwing m_eLastAcqSwing;
 		private double m_nLastSampleRate = 0.0;
-		private double m_nLastDeembed = 999.0;
+		private double m_nLastDeembed = FBDType.N_BOGUS_VALUE;
 		private FBDType.ESignalHalf m_eLastSignalHalf;
 		private TestStepLib.Evaluator m_Eval;
 		private string m_strThresholdDescr = "";
@@ -2842,11 +2842,11 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				switch (Speed)
 				{
 					case FBDType.ESpeed.Gbs_3_2:
-						return "50.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_IBIST_3_2GBIT;
 					case FBDType.ESpeed.Gbs_4_0:
-						return "42.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_IBIST_4_0GBIT;
 					case FBDType.ESpeed.Gbs_4_8:
-						return "35.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_IBIST_4_8GBIT;
 
 					default:
 						AgtAppUtilClass.UserMsg.Tell("Unknown speed: " + Speed, AgtAppUtilClass.UserMsg.EMsgType.Debug);
@@ -2858,11 +2858,11 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				switch (Speed)
 				{
 					case FBDType.ESpeed.Gbs_3_2:
-						return "625.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_CLOCK_133MHZ;
 					case FBDType.ESpeed.Gbs_4_0:
-						return "500.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_CLOCK_167MHZ;
 					case FBDType.ESpeed.Gbs_4_8:
-						return "425.0E-12";
+						return FBDType.STR_EYE_HORIZONTAL_SCALE_CLOCK_200MHZ;
 
 					default:
 						AgtAppUtilClass.UserMsg.Tell("Unknown speed: " + Speed, AgtAppUtilClass.UserMsg.EMsgType.Debug);
@@ -3151,7 +3151,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				if (!System.IO.File.Exists(strImageFile))
 				{
 					AgtAppUtilClass.UserMsg.Tell(strImageFile + " does not exist. Sleeping 1000 and retrying.", AgtAppUtilClass.UserMsg.EMsgType.Info);
-					FBDUtils.Sleep(1000);
+					FBDUtils.Sleep(FBDType.N_TIME_1_SEC);
 				}
 			}
 
@@ -3201,17 +3201,17 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 		{
 			if (Boolean.Parse(FBDUtils.GetConfigVal("OptimizeTriggerLevel")))
 			{
-				if (eSignalHalf == FBDType.ESignalHalf.POSITIVE && m_nOptimumTriggerLevelLowerChannel != 999.0)
+				if (eSignalHalf == FBDType.ESignalHalf.POSITIVE && m_nOptimumTriggerLevelLowerChannel != FBDType.N_BOGUS_VALUE)
 				{
 					return m_nOptimumTriggerLevelLowerChannel.ToString();
 				}
 				else
-					if (eSignalHalf == FBDType.ESignalHalf.NEGATIVE && m_nOptimumTriggerLevelUpperChannel != 999.0)
+					if (eSignalHalf == FBDType.ESignalHalf.NEGATIVE && m_nOptimumTriggerLevelUpperChannel != FBDType.N_BOGUS_VALUE)
 				{
 					return m_nOptimumTriggerLevelUpperChannel.ToString();
 				}
 				else
-						if (eSignalHalf == FBDType.ESignalHalf.BOTH && m_nOptimumTriggerLevelLowerChannel != 999.0)
+						if (eSignalHalf == FBDType.ESignalHalf.BOTH && m_nOptimumTriggerLevelLowerChannel != FBDType.N_BOGUS_VALUE)
 				{
 					return m_nOptimumTriggerLevelLowerChannel.ToString();
 				}

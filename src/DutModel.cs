@@ -128,7 +128,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             if (m_eSignal == FBDType.ESignal.DATA)
             {
                 m_Connection.Prompt = "Reset the AMB.";
-                return m_Connection.ExecuteCommand("Reset_agilent()", 1000);
+                return m_Connection.ExecuteCommand("Reset_agilent()", FBDType.N_TIME_1_SEC);
             }
             return FBDType.EResult.SUCCESS;
         }

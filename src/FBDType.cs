@@ -520,7 +520,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 	public class	IbistPattern
 		{	
 		private		bool			m_bIsValid = true;
-		private		string		m_strPattern = "0xFF000000";
+		private		string		m_strPattern = STR_IBIST_PATTERN_INVALID;
 		private		ulong		m_nPattern = N_IBIST_PATTERN_INVALID;
 
 		public bool IsValid								

@@ -348,9 +348,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 			if(MemoryDepthS == "Max")
 			{
-				if(AppModel.I().MaxMemory > 10000000)
+				if(AppModel.I().MaxMemory > FBDType.N_SAFE_ACQ_DEPTH_MAX)
 				{
-					MemoryDepthD = 10000000;
+					MemoryDepthD = FBDType.N_SAFE_ACQ_DEPTH_MAX;
 				}
 				else
 				{
@@ -363,9 +363,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				try
 				{
                     double memToTest = 1000*double.Parse( MemoryDepthS );
-					if( memToTest > 10000000 )
+					if( memToTest > FBDType.N_SAFE_ACQ_DEPTH_MAX )
 					{
-						MemoryDepthD = 10000000;
+						MemoryDepthD = FBDType.N_SAFE_ACQ_DEPTH_MAX;
 					}
 					else
 					{
@@ -394,13 +394,13 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 			if (IO.Scope.FrameVersion >= 1)
 			{
                 if( bIsSlowExecution )
-                    return (3 + (long) (nMemoryDepth / 5e6)) * 60 * 1000;
+                    return (3 + (long) (nMemoryDepth / 5e6)) * FBDType.N_TIME_1_MIN;
                 else
-                    return (1 + (long) (nMemoryDepth / 5e6)) * 60 * 1000;
+                    return (1 + (long) (nMemoryDepth / 5e6)) * FBDType.N_TIME_1_MIN;
 			}
 			else
 			{
-				return (1 + (long) (nMemoryDepth / 256000.0)) * 60 * 1000;
+				return (1 + (long) (nMemoryDepth / 256000.0)) * FBDType.N_TIME_1_MIN;
 			}
 		}
 		/// <summary>
