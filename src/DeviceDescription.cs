@@ -754,17 +754,17 @@ namespace Agilent.Velmevio.Apps.FBDIMM
         {
             string strSignal = optSignal.GetValueString().ToUpper();
             FBDType.ESignal signal;
-            if (strSignal == "Clock".ToUpper())
+            if (strSignal == FBDType.STR_CLOCK.ToUpper())
             {
                 FBDType.EFixture fix = mGetFixtureFromControls();
 
                 if (fix == FBDType.EFixture.MOTHERBOARD)
                 {
-                    signal = FBDType.ToESignal("Ref_Clock".ToUpper());	// This is mode 1, which is Already Differential NRZ. We called it "ref" in the old filenames.
+                    signal = FBDType.ToESignal(FBDType.STR_REF_CLOCK.ToUpper());	// This is mode 1, which is Already Differential NRZ. We called it "ref" in the old filenames.
                 }
                 else
                 {
-                    signal = FBDType.ToESignal("Clean_Clock".ToUpper());	// We called it "clean" in the old filenames.
+                    signal = FBDType.ToESignal(FBDType.STR_CLEAN_CLOCK.ToUpper());	// We called it "clean" in the old filenames.
                 }
             }
             else
