@@ -192,6 +192,15 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	// Conversions between enum values and their text
 
+	// Whether strName names a value of typeEnum in any case, as Enum.Parse with ignoreCase reads it
+	private static bool mIsDefinedIgnoreCase (Type typeEnum, string strName)
+		{
+		foreach (string strDefined in Enum.GetNames (typeEnum))
+			if (string.Compare (strDefined, strName, true) == 0)
+				return true;
+		return false;
+		}
+
 	public static string ToString (ESsc eSsc)
 		{
 		switch (eSsc)
@@ -216,7 +225,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static ESwing ToESwing (string strEnumValue)
 		{
-		if (Enum.IsDefined (typeof (ESwing), strEnumValue))
+		if (mIsDefinedIgnoreCase (typeof (ESwing), strEnumValue))
 			return (ESwing) Enum.Parse (typeof (ESwing), strEnumValue, true);
 		UserMsg.Tell ("Unknown Swing parameter: " + strEnumValue, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return ESwing.UNKNOWN;
@@ -236,7 +245,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static EDeemphasis ToEDeemphasis (string strDeemphasis)
 		{
-		if (Enum.IsDefined (typeof (EDeemphasis), strDeemphasis))
+		if (mIsDefinedIgnoreCase (typeof (EDeemphasis), strDeemphasis))
 			return (EDeemphasis) Enum.Parse (typeof (EDeemphasis), strDeemphasis, true);
 		UserMsg.Tell ("Unknown Deemphasis parameter: " + strDeemphasis, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return EDeemphasis.UNKNOWN;
@@ -244,7 +253,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static ESignal ToESignal (string strSignal)
 		{
-		if (Enum.IsDefined (typeof (ESignal), strSignal))
+		if (mIsDefinedIgnoreCase (typeof (ESignal), strSignal))
 			return (ESignal) Enum.Parse (typeof (ESignal), strSignal, true);
 		UserMsg.Tell ("Unknown Signal parameter: " + strSignal, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return ESignal.UNKNOWN;
@@ -252,7 +261,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static ESignalHalf ToESignalHalf (string strSignalHalf)
 		{
-		if (Enum.IsDefined (typeof (ESignalHalf), strSignalHalf))
+		if (mIsDefinedIgnoreCase (typeof (ESignalHalf), strSignalHalf))
 			return (ESignalHalf) Enum.Parse (typeof (ESignalHalf), strSignalHalf, true);
 		UserMsg.Tell ("Unknown SignalHalf parameter: " + strSignalHalf, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return ESignalHalf.UNKNOWN;
@@ -298,7 +307,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static ESpeed ToESpeed (string strSpeed)
 		{
-		if (Enum.IsDefined (typeof (ESpeed), strSpeed))
+		if (mIsDefinedIgnoreCase (typeof (ESpeed), strSpeed))
 			return (ESpeed) Enum.Parse (typeof (ESpeed), strSpeed, true);
 		UserMsg.Tell ("Unknown speed parameter: " + strSpeed, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return ESpeed.UNKNOWN;
@@ -306,7 +315,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static EBitType ToEBitType (string strBitType)
 		{
-		if (Enum.IsDefined (typeof (EBitType), strBitType))
+		if (mIsDefinedIgnoreCase (typeof (EBitType), strBitType))
 			return (EBitType) Enum.Parse (typeof (EBitType), strBitType, true);
 		UserMsg.Tell ("Unknown Bit Type parameter: " + strBitType, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return EBitType.UNKNOWN;
@@ -314,7 +323,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static EAuthority ToEAuthority (string strEnumValue)
 		{
-		if (Enum.IsDefined (typeof (EAuthority), strEnumValue))
+		if (mIsDefinedIgnoreCase (typeof (EAuthority), strEnumValue))
 			return (EAuthority) Enum.Parse (typeof (EAuthority), strEnumValue, true);
 		UserMsg.Tell ("Unknown Authority parameter: " + strEnumValue, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return EAuthority.UNKNOWN;
@@ -322,7 +331,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 	public static EFixture ToEFixture (string strEnumValue)
 		{
-		if (Enum.IsDefined (typeof (EFixture), strEnumValue))
+		if (mIsDefinedIgnoreCase (typeof (EFixture), strEnumValue))
 			return (EFixture) Enum.Parse (typeof (EFixture), strEnumValue, true);
 		UserMsg.Tell ("Unknown Fixture parameter: " + strEnumValue, UserMsg.EMsgType.INTERNAL_ERROR_LEVEL);
 		return EFixture.UNKNOWN;
@@ -416,6 +425,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 							m_nSampleRate				= rhs.m_nSampleRate;										
 							m_nDeembed					= rhs.m_nDeembed;											
 							m_nMaxMemoryDepthToUse	= rhs.m_nMaxMemoryDepthToUse;								
+							m_nMinMemoryDepthToUse	= rhs.m_nMinMemoryDepthToUse;
+							m_bMemoryDepthSpecified	= rhs.m_bMemoryDepthSpecified;
 							}															
 
 		public override string ToString ()												

@@ -28,6 +28,7 @@ namespace FBDIMM.Tests
 		public void NamesConvertToEnumsAndUnknownNamesAreReported()
 		{
 			Assert.Equal(FBDType.ESwing.LARGE, FBDType.ToESwing("LARGE"));
+			Assert.Equal(FBDType.ESwing.LARGE, FBDType.ToESwing(FBDType.ToString(FBDType.ESwing.LARGE)));	// "large"
 			Assert.Equal(FBDType.EDeemphasis.dB6_0, FBDType.ToEDeemphasis("dB6_0"));
 			Assert.Equal(FBDType.ESignalHalf.NEGATIVE, FBDType.ToESignalHalf("NEGATIVE"));
 			FBDType.ESwing eSwing = FBDType.ESwing.LARGE;
