@@ -1160,8 +1160,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
                 FBDType.AcqParmsDut parms = new FBDType.AcqParmsDut();
                 DutModel.I().StartIbist(parms);
             }
-            catch
+            catch (Exception ex)
             {
+                AgtAppUtilClass.UserMsg.Tell("IBIST was not started: " + ex.Message, AgtAppUtilClass.UserMsg.EMsgType.Error);
             }
         }
         private void btnResetAmb_Click(object sender, System.EventArgs e)
@@ -1171,8 +1172,9 @@ namespace Agilent.Velmevio.Apps.FBDIMM
                 DutModel.I().PreRun();
                 // No need for knowing what signal/speed you are dealing with.
             }
-            catch
+            catch (Exception ex)
             {
+                AgtAppUtilClass.UserMsg.Tell("The AMB was not reset: " + ex.Message, AgtAppUtilClass.UserMsg.EMsgType.Error);
             }
         }
 

@@ -35,7 +35,8 @@ namespace Agilent.Velmevio.Apps.FBDIMM
             {
                 m_AMBREG_FBDSBCFGNXT = new AMBRegister("FBDSBCFGNXT", "1", "0x54", FBDType.ERegisterSize.DWORD, 7, 5, 68355);
             }
-            Reset();
+            FBDType.EResult eResult = Reset();
+            if (FBDType.ResultIsError(eResult)) return eResult;
             return FBDType.EResult.SUCCESS;
         }
 

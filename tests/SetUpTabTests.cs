@@ -183,6 +183,9 @@ namespace FBDIMM.Tests
 		{
 			ChooseAmbData();
 			Find<CheckBox>("pchkEnableDutControl").Checked = true;
+			// Aborted at the failure dialog: the user is told that nothing was done.
+			Assert.Contains("[Error] The AMB was not reset: ", Answering("Abort\n", () => Find<Button>("btnResetAmb").PerformClick()));
+			Assert.Contains("[Error] IBIST was not started: ", Answering("Abort\n", () => Find<Button>("btnStartIbist").PerformClick()));
 			string strTold = Answering("Ignore\nOK\n", () => Find<Button>("btnResetAmb").PerformClick());
 			Assert.Contains("[Ask] DUT Control Problem: Could not initialize DUT console.", strTold);
 			Assert.Contains("Click 'Ignore' to continue in manual mode", strTold);
