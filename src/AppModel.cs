@@ -1262,6 +1262,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 					// The fall time is cached but the rise time is not; force reuse of the
 					// previous acquisition by pretending the previous test was the no-PRBS one.
 					m_PreviousTestId = 22099;
+					m_eReuse = DetermineReusability();
 				}
 
 				bResult = TEdgeTest("Ris", eSwing, eDeemphasis, true);
@@ -1275,6 +1276,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 				// See above.
 
 				m_PreviousTestId = 22099;
+				m_eReuse = DetermineReusability();
 
 				bResult = TEdgeTest("Fall", eSwing, eDeemphasis, true);  
 				Scope.Output(":MEAS:CLEAR");
@@ -1384,7 +1386,7 @@ namespace Agilent.Velmevio.Apps.FBDIMM
 
 			m_Eval.SetVar(
 				"MeasEr_std",
-				nSwing / (Eval.GetVar("MeasTEdge_std") / 1e-12)
+				nSwing / (Eval.GetVar("MeasTEdge_std") / 1e-9)
 			);
 
 			m_Eval.SetVar(

@@ -49,6 +49,7 @@ namespace FBDIMM.Tests
 			Assert.Equal(1E-11, Var(run, "MeasTEdge_mismatch"), 15);
 
 			run = Run(strMismatch, strScope);
+			Assert.Equal(1, Count(run.Transcript.Replace("\r", ""), "> :DIG\n"));	// the fall time from the rise time's acquisition
 			Assert.Equal(6E-11, Var(run, "MeasTEdge_risemean"));
 			Assert.Equal(7E-11, Var(run, "MeasTEdge_fallmean"));
 			Assert.Equal(1, Count(run.Transcript, ":MEAS:Ris FUNC2"));
@@ -68,6 +69,7 @@ namespace FBDIMM.Tests
 			Assert.Equal(5, Var(run, "MeasEr_mean"), 9);
 			Assert.Equal(4, Var(run, "MeasEr_min"), 9);
 			Assert.Equal(6, Var(run, "MeasEr_max"), 9);
+			Assert.Equal(60, Var(run, "MeasEr_std"), 9);	// V/ns, as the others
 			Assert.Equal(4, Var(run, "MeasEr_worst"), 9);
 			Assert.Contains("> :MEAS:DEF THR,VOLT,0.15,0,-0.15,ALL", run.Transcript);
 		}
